@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using UnityEngine;
+using WebSocketSharp.Server;
+using WeChatWASM.WeChatPreview.Editor;
+using Logger = WeChatWASM.WeChatPreview.Logger;
+
+namespace App
+{
+
+    internal static class AppHelper
+    {
+        private static string _cachedProjectPath;
+        static string GetProjectPath() => _cachedProjectPath = _cachedProjectPath ?? Path.GetFullPath(Application.dataPath + "/../");
+
+        internal static List<string> GetLocalIpAddresses()
+        {
+            List<string> addresses = new List<string>();
+            try
+            {
+                NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
+                addresses.AddRange(interfaces.Where(ni => ni.OperationalStatus == OperationalStatus.Up)
+                    .Select(ni => ni.GetIPProperties()).SelectMany(ipProperties => ipProperties.UnicastAddresses, (ipProperties, ipAddress) => new { ipProperties, ipAddress })
+                    .Where(t => t.ipAddress.Address.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(t.ipAddress.Address))
+                    .Select(t => t.ipAddress.Address.ToString()));
+            }
+            catch (Exception ex)
+            {
+                UnityEngine.Debug.LogError("[WeChat Preview] GetIPAddress Error: " + ex.Message);
+            }
+            return addresses;
+        }
+
+        static bool OSIsAbsolutePath(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path)) return false;
+
+            switch (Application.platform)
+            {
+                case RuntimePlatform.WindowsEditor:
+                    if (Path.IsPathRooted(path)) return true;
+                    break;
+                case RuntimePlatform.OSXEditor:
+                    if (path.StartsWith("/")) return true;
+                    break;
+            }
+            return false;
+        }
+
+        internal static string ResolvePath(string path)
+        {
+            return OSIsAbsolutePath(path) ? path : Path.Combine(GetProjectPath(), path);
+        }
+
+        internal static Texture2D ResizeTexture(Texture2D originalTexture, int width, int height)
+        {
+            if (originalTexture == null) return null;
+
+            RenderTexture tempRT = RenderTexture.GetTemporary(width, height, 24, RenderTextureFormat.Default, RenderTextureReadWrite.Linear);
+
+            Graphics.Blit(originalTexture, tempRT);
+
+            RenderTexture previousRT = RenderTexture.active;
+            RenderTexture.active = tempRT;
+
+            Texture2D flippedTexture = new Texture2D(width, height, originalTexture.format, false);
+            flippedTexture.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            flippedTexture.Apply();
+
+            RenderTexture.active = previousRT;
+            RenderTexture.ReleaseTemporary(tempRT);
+
+            return flippedTexture;
+        }
+    }
+
+    internal static class ConfigPatcher
+    {
+        private static readonly Dictionary<ConnectionState, System.Tuple<string, string, string>> ConfigMap = new Dictionary<ConnectionState, System.Tuple<string, string, string>>
+        {
+            { ConnectionState.None, new System.Tuple<string, string, string>("$APP_ID", PreviewEditor.PreviewSettings.appid, "<DEFAULT_APP_ID>") },
+            { ConnectionState.Connected, new System.Tuple<string, string, string>("$IP", PreviewEditor.PreviewSettings.IP, "localhost") },
+            { ConnectionState.Pending, new System.Tuple<string, string, string>("$PORT", PreviewEditor.PreviewSettings.port.ToString(), "8044") },
+            { ConnectionState.Failed, new System.Tuple<string, string, string>("3.5.1", "latest", null) }
+        };
+
+        internal static void ReplaceConfig(string filePath, ConnectionState type)
+        {
+            if (string.IsNullOrWhiteSpace(filePath))
+            {
+                throw new System.ArgumentException("[WeChat Preview] File path cannot be null or empty.", nameof(filePath));
+            }
+
+            if (!File.Exists(filePath))
+            {
+                throw new System.IO.FileNotFoundException("[WeChat Preview] The specified file does not exist.", filePath);
+            }
+
+            if (ConfigMap.TryGetValue(type, out var content))
+            {
+                var placeHolder = content.Item1;
+                var replaceHolder = content.Item2;
+                var replaceHolderDefault = content.Item3;
+                var origin = UtilText(filePath);
+                var final = origin.Replace(placeHolder, replaceHolder == "" ? replaceHolderDefault : replaceHolder);
+                if (origin == final)
+                {
+                    Logger.LogWarning("[WeChat Preview] ConfigMap Mismatched: " + placeHolder);
+                }
+                UtilText(filePath, final);
+            }
+            else
+            {
+                throw new System.ArgumentOutOfRangeException(nameof(type), type, "[WeChat Preview] Invalid replace type");
+            }
+        }
+
+        internal static void ReplaceFileContent(string filePath, ResponseStatus type)
+        {
+            if (string.IsNullOrWhiteSpace(filePath))
+            {
+                throw new System.ArgumentException("[WeChat Preview] File path cannot be null or empty.", nameof(filePath));
+            }
+
+            if (!File.Exists(filePath))
+            {
+                throw new System.IO.FileNotFoundException("[WeChat Preview] The specified file does not exist.", filePath);
+            }
+
+            if (FileContentReplaceMap.TryGetValue(type, out var content))
+            {
+                var placeHolder = content.Item1;
+                var replaceHolder = content.Item2;
+                var origin = UtilText(filePath);
+                var final = System.Text.RegularExpressions.Regex.Replace(origin, placeHolder, replaceHolder);
+                if (origin == final)
+                {
+                    Logger.LogWarning("[WeChat Preview] FileContentMap Mismatched: " + placeHolder);
+                    Logger.LogWarning(origin);
+                }
+                UtilText(filePath, final);
+            }
+            else
+            {
+                throw new System.ArgumentOutOfRangeException(nameof(type), type, "[WeChat Preview] Invalid replace type");
+            }
+        }
+
+        private static string UtilText(string filePath)
+        {
+            using (var reader = new StreamReader(filePath))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+        private static void UtilText(string filePath, string content)
+        {
+            using (var writer = new StreamWriter(filePath))
+            {
+                writer.Write(content);
+            }
+        }
+
+        private static readonly Dictionary<ResponseStatus, System.Tuple<string, string>> FileContentReplaceMap = new Dictionary<ResponseStatus, System.Tuple<string, string>>
+        {
+            { ResponseStatus.Default, new System.Tuple<string, string>(@"import '\.\$DOTNET_RUNTIME_FOLD/\$GAME_NAME\.wasm\.framework\.unityweb';", "") },
+            { ResponseStatus.Started, new System.Tuple<string, string>(@"""plugins"" *: *{", "\"plugins\"                    : {\n    \"MiniGamePreviewPlugin\": {\n      \"version\": \"latest\",\n      \"provider\": \"<PLUGIN_PROVIDER_APP_ID>\",\n      \"contexts\": [\n        {\n          \"type\": \"isolatedContext\"\n        }\n      ]\n    },") },
+            { ResponseStatus.Stopped, new System.Tuple<string, string>(@"import *{ *MODULE_NAME *} *from *'./conf';", "import { MODULE_NAME } from './conf';\nimport { minigamePreview } from '../game';") },
+            { ResponseStatus.Error, new System.Tuple<string, string>("GameGlobal.Module.SendMessage", "minigamePreview.getPreviewSend()") }
+        };
+    }
+
+    internal class PreviewServer
+    {
+        HttpServer _server;
+        int _curPort;
+        internal PreviewServer(int port)
+        {
+            _curPort = port;
+        }
+
+        internal int StartServer()
+        {
+            while (true)
+            {
+                try
+                {
+                    _server = new HttpServer(_curPort);
+                    _server.AddWebSocketService<PreviewSession>("/");
+                    _server.Start();
+                }
+                catch (SocketException ex)
+                {
+                    UnityEngine.Debug.LogError($"[WeChat Preview] HttpServer Error:{ex.Message}");
+                    if (ex.ErrorCode == 10048)
+                    {
+                        _curPort++;
+                    }
+                    else
+                    {
+                        throw;
+                    }
+                    continue;
+                }
+                break;
+            }
+            return _curPort;
+        }
+
+        internal void StopServer()
+        {
+            if (_server == null) return;
+
+            try
+            {
+                _server.Stop();
+            }
+            catch (Exception ex)
+            {
+                UnityEngine.Debug.LogError($"[WeChat Preview] Error stopping server: {ex.Message}");
+            }
+            finally
+            {
+                _server = null;
+            }
+        }
+    }
+
+}
