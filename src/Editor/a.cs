@@ -80,7 +80,7 @@ namespace App
 
     internal static class ConfigPatcher
     {
-        private static readonly Dictionary<ConnectionState, System.Tuple<string, string, string>> ConfigMap = new Dictionary<ConnectionState, System.Tuple<string, string, string>>
+        private static Dictionary<ConnectionState, System.Tuple<string, string, string>> ConfigMap => new Dictionary<ConnectionState, System.Tuple<string, string, string>>
         {
             { ConnectionState.None, new System.Tuple<string, string, string>("$APP_ID", PreviewEditor.PreviewSettings.appid, "<DEFAULT_APP_ID>") },
             { ConnectionState.Connected, new System.Tuple<string, string, string>("$IP", PreviewEditor.PreviewSettings.IP, "localhost") },
@@ -193,10 +193,10 @@ namespace App
                     _server.AddWebSocketService<PreviewSession>("/");
                     _server.Start();
                 }
-                catch (SocketException ex)
+                catch (InvalidOperationException e) when (e.InnerException is SocketException ex)
                 {
                     UnityEngine.Debug.LogError($"[WeChat Preview] HttpServer Error:{ex.Message}");
-                    if (ex.ErrorCode == 10048)
+                    if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
                     {
                         _curPort++;
                     }

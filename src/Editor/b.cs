@@ -8,7 +8,7 @@ namespace App
 {
     internal static class QrCodeLoader
     {
-        const string BaseURL = "https://game.weixin.qq.com/cgi-bin/gamewxagsettingwap/getwxagappqrcodeforunitybox?url=";
+        static readonly string BaseURL = Environment.GetEnvironmentVariable("WECHAT_PREVIEW_QRCODE_URL") ?? "https://game.weixin.qq.com/cgi-bin/gamewxagsettingwap/getwxagappqrcodeforunitybox?url=";
 
         internal static async void DownloadQrCode(string IP, int port, Action<Texture2D> p_callback)
         {
