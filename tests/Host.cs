@@ -41,7 +41,6 @@ namespace WeChatPreview.Tests
             listener.Start();
             Environment.SetEnvironmentVariable("WECHAT_PREVIEW_QRCODE_URL", $"http://127.0.0.1:{port}/?url=");
             var code = new Texture2D(300, 300);
-            code.SetPixels(new Color[300 * 300]);
             var png = code.EncodeToPNG();
             new Thread(() =>
             {

@@ -14,10 +14,7 @@ namespace Unity.RenderStreaming
 
     public enum VideoStreamSource
     {
-        Camera = 0,
-        Screen = 1,
-        Texture = 2,
-        WebCam = 3
+        Screen = 1
     }
 
     public static class RenderStreaming

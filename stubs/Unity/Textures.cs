@@ -18,7 +18,6 @@ namespace UnityEngine
 
     public enum RenderTextureReadWrite
     {
-        Default = 0,
         Linear = 1
     }
 

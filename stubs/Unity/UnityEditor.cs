@@ -91,8 +91,7 @@ namespace UnityEditor
     public enum EnterPlayModeOptions
     {
         None = 0,
-        DisableDomainReload = 1,
-        DisableSceneReload = 2
+        DisableDomainReload = 1
     }
 
     public static class EditorSettings
