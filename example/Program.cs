@@ -1,5 +1,5 @@
 // The host: plays the Unity editor around the plug-in. Run it in a Unity project folder (stubs/UnityProject).
-// Each line typed is a button's caption, LABEL=VALUE, "touch X Y" or "close".
+// Each line typed is a button's caption, LABEL=VALUE, "touch X Y", the menu item or "close".
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -12,7 +12,8 @@ using WeChatWASM.WeChatPreview.Editor;
 const BindingFlags Methods = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DoNotWrapExceptions;
 
 var menu = typeof(PreviewEditor).Assembly.GetTypes().SelectMany(type => type.GetMethods(Methods)).First(method => method.IsDefined(typeof(MenuItem)));
-Console.WriteLine("> " + menu.GetCustomAttribute<MenuItem>().menuItem);
+var menuItem = menu.GetCustomAttribute<MenuItem>().menuItem;
+Console.WriteLine("> " + menuItem);
 menu.Invoke(null, Methods, null, null, null);
 var window = EditorWindow.focusedWindow;
 
@@ -34,7 +35,11 @@ while (!lines.IsCompleted)
     }
     if (line == "close") break;
     var entry = line.Split('=', 2);
-    if (entry.Length == 2)
+    if (line == menuItem)
+    {
+        menu.Invoke(null, Methods, null, null, null);
+    }
+    else if (entry.Length == 2)
     {
         GUI.Enter(entry[0], entry[1]);
     }

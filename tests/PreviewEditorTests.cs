@@ -119,6 +119,7 @@ namespace WeChatPreview.Tests
             EditorSettings.enterPlayModeOptionsEnabled = false;
             EditorSettings.enterPlayModeOptions = EnterPlayModeOptions.None;
             Open().Start();
+            Open();
             var port = PreviewEditor.PreviewSettings.port;
 
             Window.Close();
@@ -127,6 +128,13 @@ namespace WeChatPreview.Tests
             Assert.False(Host.Listening(port));
             Assert.False(EditorSettings.enterPlayModeOptionsEnabled);
             Assert.Equal(EnterPlayModeOptions.None, EditorSettings.enterPlayModeOptions);
+
+            Open().Start();
+            port = PreviewEditor.PreviewSettings.port;
+            EditorApplication.EnterPlaymode();
+            Window.Close();
+            Assert.False(Application.isPlaying);
+            Assert.False(Host.Listening(port));
         }
     }
 }

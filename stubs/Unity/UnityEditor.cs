@@ -37,6 +37,8 @@ namespace UnityEditor
             return focusedWindow;
         }
 
+        public static bool HasOpenInstances<T>() where T : EditorWindow => focusedWindow is T && focusedWindow;
+
         public void ShowUtility()
         {
         }

@@ -85,8 +85,11 @@ namespace WeChatWASM.WeChatPreview.Editor
             if (enable)
             {
                 // 保存当前 API 调用结果
-                _enterPlayModeOptionsEnabled = EditorSettings.enterPlayModeOptionsEnabled;
-                _enterPlayModeOptions = EditorSettings.enterPlayModeOptions;
+                if (!HasOpenInstances<PreviewEditor>())
+                {
+                    _enterPlayModeOptionsEnabled = EditorSettings.enterPlayModeOptionsEnabled;
+                    _enterPlayModeOptions = EditorSettings.enterPlayModeOptions;
+                }
             
                 // 始终启用域重载选项
                 EditorSettings.enterPlayModeOptionsEnabled = true;
@@ -225,6 +228,7 @@ namespace WeChatWASM.WeChatPreview.Editor
             if (EditorApplication.isPlaying)
             {
                 EditorApplication.ExitPlaymode();
+                StopPreview();
             }
             else
             {
