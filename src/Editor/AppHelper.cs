@@ -63,14 +63,14 @@ namespace App
             RenderTexture previousRT = RenderTexture.active;
             RenderTexture.active = tempRT;
 
-            Texture2D flippedTexture = new Texture2D(width, height, originalTexture.format, false);
-            flippedTexture.ReadPixels(new Rect(0, 0, width, height), 0, 0);
-            flippedTexture.Apply();
+            Texture2D resizedTexture = new Texture2D(width, height, originalTexture.format, false);
+            resizedTexture.ReadPixels(new Rect(0, 0, width, height), 0, 0);
+            resizedTexture.Apply();
 
             RenderTexture.active = previousRT;
             RenderTexture.ReleaseTemporary(tempRT);
 
-            return flippedTexture;
+            return resizedTexture;
         }
     }
 }

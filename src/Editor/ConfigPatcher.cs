@@ -32,13 +32,13 @@ namespace App
                 var placeHolder = content.Item1;
                 var replaceHolder = content.Item2;
                 var replaceHolderDefault = content.Item3;
-                var origin = UtilText(filePath);
+                var origin = ReadText(filePath);
                 var final = origin.Replace(placeHolder, replaceHolder == "" ? replaceHolderDefault : replaceHolder);
                 if (origin == final)
                 {
                     Logger.LogWarning("[WeChat Preview] ConfigMap Mismatched: " + placeHolder);
                 }
-                UtilText(filePath, final);
+                WriteText(filePath, final);
             }
             else
             {
@@ -62,14 +62,14 @@ namespace App
             {
                 var placeHolder = content.Item1;
                 var replaceHolder = content.Item2;
-                var origin = UtilText(filePath);
+                var origin = ReadText(filePath);
                 var final = System.Text.RegularExpressions.Regex.Replace(origin, placeHolder, replaceHolder);
                 if (origin == final)
                 {
                     Logger.LogWarning("[WeChat Preview] FileContentMap Mismatched: " + placeHolder);
                     Logger.LogWarning(origin);
                 }
-                UtilText(filePath, final);
+                WriteText(filePath, final);
             }
             else
             {
@@ -77,14 +77,14 @@ namespace App
             }
         }
 
-        private static string UtilText(string filePath)
+        private static string ReadText(string filePath)
         {
             using (var reader = new StreamReader(filePath))
             {
                 return reader.ReadToEnd();
             }
         }
-        private static void UtilText(string filePath, string content)
+        private static void WriteText(string filePath, string content)
         {
             using (var writer = new StreamWriter(filePath))
             {

@@ -16,7 +16,7 @@ namespace App
 
         static readonly System.Collections.Generic.Dictionary<string, ResponseStatus[]> SubPackageFiles = new System.Collections.Generic.Dictionary<string, ResponseStatus[]>
         {
-            { "/game.js", new ResponseStatus[1] },
+            { "/game.js", new[] { ResponseStatus.Default } },
             { "/game.json", new[] { ResponseStatus.Started } },
             { "/unity-sdk/module-helper.js", new[] {  ResponseStatus.Stopped, ResponseStatus.Error } }
         };
@@ -107,26 +107,22 @@ namespace App
                 Debug.LogError("[Wechat Preview] 未找到指定的导入语句。");
             }
 
-            foreach (var files in SubPackageFiles)
+            foreach (var file in SubPackageFiles)
             {
-                var p_fileName = files.Key;
-                var p_func = files.Value;
-                foreach (var func in p_func)
+                foreach (var type in file.Value)
                 {
-                    ConfigPatcher.ReplaceFileContent(AppHelper.ResolvePath(miniGameProjSourcePath + p_fileName), func);
+                    ConfigPatcher.ReplaceFileContent(AppHelper.ResolvePath(miniGameProjSourcePath + file.Key), type);
                 }
             }
         }
 
         static void ProcessProjFiles(string miniGameProjSourcePath)
         {
-            foreach (var files in ProjectFiles)
+            foreach (var file in ProjectFiles)
             {
-                var p_fileName = files.Key;
-                var p_func = files.Value;
-                foreach (var func in p_func)
+                foreach (var type in file.Value)
                 {
-                    ConfigPatcher.ReplaceConfig(AppHelper.ResolvePath(miniGameProjSourcePath + p_fileName), func);
+                    ConfigPatcher.ReplaceConfig(AppHelper.ResolvePath(miniGameProjSourcePath + file.Key), type);
                 }
             }
         }

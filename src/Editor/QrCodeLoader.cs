@@ -10,7 +10,7 @@ namespace App
     {
         static readonly string BaseURL = Environment.GetEnvironmentVariable("WECHAT_PREVIEW_QRCODE_URL") ?? "https://game.weixin.qq.com/cgi-bin/gamewxagsettingwap/getwxagappqrcodeforunitybox?url=";
 
-        internal static async void DownloadQrCode(string IP, int port, Action<Texture2D> p_callback)
+        internal static async void DownloadQrCode(string IP, int port, Action<Texture2D> callback)
         {
             using (UnityWebRequest www = UnityWebRequest.Get(BaseURL + IP + ":" + port.ToString()))
             {
@@ -31,9 +31,7 @@ namespace App
                     Texture2D qrCode = new Texture2D(2, 2);
                     ImageConversion.LoadImage(qrCode,bytes);
                     qrCode = AppHelper.ResizeTexture(qrCode, 256, 256);
-                    p_callback?.Invoke(qrCode);
-                    bytes = null;
-                    qrCode = null;
+                    callback?.Invoke(qrCode);
                 }
             }
         }
