@@ -133,7 +133,7 @@ namespace WeChatWASM.WeChatPreview.Editor
             }
 
             WeChatWASM.WXEventCenter.AddListener<string>(WXEvent.OnInvokeHandlerMethod, OnAPIResponseEvent);
-            WeChatWASM.WXEventCenter.AddListener<InitResponse>(WXEvent.OnReceiveGameStartWait, Repair);
+            WeChatWASM.WXEventCenter.AddListener<InitResponse>(WXEvent.OnReceiveGameStartWait, OnInitResponse);
         }
         
         // 延迟调用
@@ -203,7 +203,7 @@ namespace WeChatWASM.WeChatPreview.Editor
             System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -=
                 EditorWindow_NetworkAddressChanged;
             WeChatWASM.WXEventCenter.RemoveListener<string>(WXEvent.OnInvokeHandlerMethod, OnAPIResponseEvent);
-            WeChatWASM.WXEventCenter.RemoveListener<InitResponse>(WXEvent.OnReceiveGameStartWait, Repair);
+            WeChatWASM.WXEventCenter.RemoveListener<InitResponse>(WXEvent.OnReceiveGameStartWait, OnInitResponse);
         }
 
         // API 返回事件
@@ -388,7 +388,7 @@ namespace WeChatWASM.WeChatPreview.Editor
             }
         }
 
-        private void Repair(InitResponse response)
+        private void OnInitResponse(InitResponse response)
         {
             _syncApiInit = true;
             _initResponse = response;

@@ -10,11 +10,11 @@ namespace App
 {
     static class PreviewPanel
     {
-        static Texture2D _debugTexture;
+        static Texture2D _overlayTexture;
         
         internal static void BuildOverlayTexture(Texture2D source)
         {
-            _debugTexture = new Texture2D(source.width, source.height);
+            _overlayTexture = new Texture2D(source.width, source.height);
             var srcPixels = source.GetPixels();
             var destPixels = new Color[srcPixels.Length];
 
@@ -23,8 +23,8 @@ namespace App
                 destPixels[i] = Color.Lerp(srcPixels[i], Overlay, Overlay.a);
             }
 
-            _debugTexture.SetPixels(destPixels);
-            _debugTexture.Apply();
+            _overlayTexture.SetPixels(destPixels);
+            _overlayTexture.Apply();
         }
         
         static readonly Color Overlay = new Color(0, 0, 0, 0.5f);
@@ -163,7 +163,7 @@ namespace App
                 GUILayout.FlexibleSpace();
                 if (previewTexture != null)
                 {
-                    GUILayout.Label(Application.isPlaying ? (Texture2D)_debugTexture : previewTexture);
+                    GUILayout.Label(Application.isPlaying ? _overlayTexture : previewTexture);
                     if (Application.isPlaying)
                     {
                         var rect = GUILayoutUtility.GetLastRect();

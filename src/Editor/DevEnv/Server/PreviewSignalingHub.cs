@@ -10,14 +10,14 @@ namespace App
 {
     internal class PreviewSignalingHub
     {
-        bool isSignalingMode = false;
+        bool isPrivateMode = false;
         private readonly Dictionary<int, WebSocket> mWebSocketMap = new Dictionary<int, WebSocket>();
         private readonly Dictionary<int, HashSet<string>> mClientConnectionIds = new Dictionary<int, HashSet<string>>();
         private readonly Dictionary<string, Tuple<WebSocket, WebSocket>> mConnectionPairs = new Dictionary<string, Tuple<WebSocket, WebSocket>>();
         
         internal void SetPrivateMode(string mode)
         {
-            isSignalingMode = mode == "private";
+            isPrivateMode = mode == "private";
         }
 
         private HashSet<string> GetOrCreateClientConnections(WebSocket client)
@@ -74,7 +74,7 @@ namespace App
             {
                 Logger.Log($"[WeChat Preview] OnConnect:{connectionId}");
                 bool polite = true;
-                if (isSignalingMode)
+                if (isPrivateMode)
                 {
                     // 检查连接是否已存在
                     if (mConnectionPairs.ContainsKey(connectionId))
@@ -148,7 +148,7 @@ namespace App
                     timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                     polite = false
                 };
-                if (isSignalingMode)
+                if (isPrivateMode)
                 {
                     // 双端连接
                     if (!mConnectionPairs.TryGetValue(connectionId, out var pair))
@@ -219,7 +219,7 @@ namespace App
                 return;
             }
             var otherSession = pair.Item1 == client ? pair.Item2 : pair.Item1;
-            if (!isSignalingMode)
+            if (!isPrivateMode)
             {
                 // 单端连接
                 mConnectionPairs[connectionId] = Tuple.Create(otherSession, client);
@@ -254,7 +254,7 @@ namespace App
                 };
                 
                 // 双端连接
-                if (isSignalingMode)
+                if (isPrivateMode)
                 {
                     if (!mConnectionPairs.TryGetValue(connectionId, out var pair))
                     {
