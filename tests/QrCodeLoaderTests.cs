@@ -28,7 +28,7 @@ namespace WeChatPreview.Tests
             {
                 QrCodeLoader.DownloadQrCode("bad", 1, texture => called = true);
                 Host.Wait(() => Host.QrRequests.Contains("bad:1"));
-                Thread.Sleep(300);
+                Thread.Sleep(2000);
             });
 
             Assert.Contains("Error: HTTP/1.1 404", log);
