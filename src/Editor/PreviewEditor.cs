@@ -228,12 +228,8 @@ namespace WeChatWASM.WeChatPreview.Editor
             if (EditorApplication.isPlaying)
             {
                 EditorApplication.ExitPlaymode();
-                StopPreview();
             }
-            else
-            {
-                StopPreview();
-            }
+            StopPreview();
 
             ReturnDefault();
         }
