@@ -120,14 +120,16 @@ namespace WeChatPreview.Tests
             }
         }
 
-        internal static string Capture(Action action)
+        internal static string Capture(Action action, string until = null)
         {
             var output = Console.Out;
             var writer = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(writer));
+            var synchronized = TextWriter.Synchronized(writer);
+            Console.SetOut(synchronized);
             try
             {
                 action();
+                if (until != null) Wait(() => { lock (synchronized) return writer.ToString().Contains(until); });
             }
             finally
             {

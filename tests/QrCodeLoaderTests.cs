@@ -1,6 +1,4 @@
 using System.IO;
-using System.Linq;
-using System.Threading;
 using App;
 using UnityEngine;
 using WeChatWASM.WeChatPreview.Editor;
@@ -24,12 +22,7 @@ namespace WeChatPreview.Tests
         public void An_error_status_is_logged_and_calls_nothing_back()
         {
             var called = false;
-            var log = Host.Capture(() =>
-            {
-                QrCodeLoader.DownloadQrCode("bad", 1, texture => called = true);
-                Host.Wait(() => Host.QrRequests.Contains("bad:1"));
-                Thread.Sleep(2000);
-            });
+            var log = Host.Capture(() => QrCodeLoader.DownloadQrCode("bad", 1, texture => called = true), "Error:");
 
             Assert.Contains("Error: HTTP/1.1 404", log);
             Assert.False(called);
